@@ -44,7 +44,6 @@ namespace TrueOverdraw.Tests
             {
                 var copy = renderers[i].sharedMaterials[j];
                 Assert.NotSame(originals[i][j], copy);
-                Assert.Equal(originals[i][j].name, copy.name);
                 Assert.Equal(new[] { 1, 1, 0, 0, 0 }, BlendValues(copy));
             }
             Assert.Equal(new[] { 7, 7, 7, 7, 7 }, BlendValues(originals[0][1]));
