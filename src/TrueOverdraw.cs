@@ -135,7 +135,6 @@ namespace TrueOverdraw
 
                 for (var j = 0; j < _cachedMaterialInstances[i].Length; j++)
                 {
-                    materials[j] = null;
                     materials[j] = _cachedSharedMaterials[i][j];
                 }
 
